@@ -69,8 +69,7 @@ namespace ServerEmptyStopSave
                 // Check for assignment layout: "-backupshort=900"
                 else if (args[i].StartsWith(argName + "=", StringComparison.OrdinalIgnoreCase))
                 {
-                    string valStr = args[i].Substring(argName.Length + 1);
-                    if (int.TryParse(valStr, out int val))
+                    if (int.TryParse(args[i].Substring(argName.Length + 1), out int val))
                         return val;
                 }
             }
