@@ -108,7 +108,7 @@ namespace ServerEmptyStopSave
             Log($"Active Backup Intervals: Short = {effectiveShortInterval}s, Long = {effectiveLongInterval}s.");
         }
 
-        // ----- 1. SERVER WORLD SAVING LOGIC -----
+        // ----- SERVER WORLD SAVING LOGIC -----
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.SaveWorld))]
         [HarmonyPrefix]
         private static bool PrefixSaveWorld(ZNet __instance, bool sync)
@@ -170,7 +170,7 @@ namespace ServerEmptyStopSave
             currentSaveType = SaveType.None;
         }
 
-        // ----- 2. CLIENT SIDE NOTIFICATION FILTER -----
+        // ----- CLIENT SIDE NOTIFICATION FILTER -----
         private static bool IsSaveRelatedText(string text)
         {
             if (string.IsNullOrEmpty(text)) return false;
